@@ -27,6 +27,7 @@ namespace FacturacionElectronica_Facturante
         private string URL_WS { get; set; }
         private int TimeOutPing { get; set; }
         private int TimeOutFacturacion { get; set; }
+        private string[] IPsPing { get; set; }
         private string User { get; set; }
         private string Password { get; set; }
         int documentTypeCAEA { get; set; }
@@ -86,6 +87,8 @@ namespace FacturacionElectronica_Facturante
                 if (StringUtils.IsNullOrWhiteSpace(URL_WS))
                     throw new BusinessException("No se pudo obtener el parámetro URL_WS. Debe tener el formato ej: http://synctest.facturante.com/");
                 if (!URL_WS.EndsWith("/")) URL_WS += "/";
+
+                IPsPing = (parametros.ContainsKey(ParametrosCodes.FE_IPS_PING) ? (string)parametros[ParametrosCodes.FE_IPS_PING] : "8.8.8.8,1.1.1.1").Split(',');
 
                 
             }
@@ -290,8 +293,8 @@ namespace FacturacionElectronica_Facturante
             //miro que exista la web primero antes de empezar porque el timeout del http es muy largo
             //Verificar internet con 2 IPs diferentes, si no responden ninguna es que no hay internet
 
-            string ipToca1 ="8.8.8.8";
-            string ipToca2 = "1.1.1.1";
+            string ipToca1 = IPsPing.First();
+            string ipToca2 = IPsPing.Last();
 
             if (!PingHost(ipToca1, TimeOutPing))
             {
@@ -1848,6 +1851,7 @@ namespace FacturacionElectronica_Facturante
 
         List<EstadoCAE> IFirmadorElectronico.MostrarAlertaCAEs(Action<string> ReplicationStatusCallBack)
         {
+            MostrarAlertaCAEs(ReplicationStatusCallBack);
             return null;
         }
 
