@@ -10,7 +10,8 @@ int port = int.Parse(args[0]);
 string user = args[1], password = args[2];
 long cuit = long.Parse(args[3].Replace("-", ""));
 int caeaPos = int.Parse(args[4]);
-(int Type, int General, string Letter, string Afip)[] kinds = [(1, 1, "FA", "1"), (1, 2, "NCA", "3"), (3, 1, "FB", "6"), (3, 2, "NCB", "8")];
+// type, general type, the fullNumber's prefix and series (as in "FA A 2-182": pos 2, number 182), AFIP's code
+(int Type, int General, string Letter, string Afip)[] kinds = [(1, 1, "FA A", "1"), (1, 2, "NC A", "3"), (3, 1, "FA B", "6"), (3, 2, "NC B", "8")];
 var tokens = new HashSet<string>();
 var authorised = new HashSet<string>();
 var lastNumbers = new Dictionary<(int, int, int), int>();
@@ -114,7 +115,7 @@ JsonNode SignDocument(JsonNode document)
         ["state"] = new JsonObject { ["id"] = 3, ["state"] = "AUTHORIZED" },
         ["fiscalData"] = new JsonObject
         {
-            ["fiscalAuthorizationMode"] = caea == null ? "CAE" : "CAEA", ["fullNumber"] = $"{kind.Letter} {pos:D4}-{number:D8}",
+            ["fiscalAuthorizationMode"] = caea == null ? "CAE" : "CAEA", ["fullNumber"] = $"{kind.Letter} {pos}-{number}",
             ["nationalAuthorizationCode"] = authorizationCode, ["nationalAuthorizationCodeExpires"] = expires, ["governmentMessage"] = ""
         },
         ["accessData"] = new JsonObject { ["fiscalQrUrl"] = "https://www.afip.gob.ar/fe/qr/?p=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(qr.ToJsonString())) },

@@ -35,8 +35,8 @@ namespace FacturacionElectronica_Facturante.Tests
             var retorno = standIns.Firmar(firmador, StandIns.Venta(2001));
 
             Assert.Equal((int)TipoCFE.BoletaVenta, retorno.TipoCFE);
-            Assert.Equal("0002", retorno.Serie);
-            Assert.Matches(@"^\d{8}$", retorno.Numero);
+            Assert.Equal("B", retorno.Serie);
+            Assert.Matches(@"^[1-9]\d*$", retorno.Numero);
             Assert.Matches(@"^\d{14}$", retorno.NumeroAutorizacionCAE.ToString());
             Assert.Equal(DateTime.Today.AddDays(10), retorno.Vencimiento_CAE);
             Assert.Equal(EstadoCFE.Creado, retorno.Estado);
@@ -141,7 +141,7 @@ namespace FacturacionElectronica_Facturante.Tests
         public void EnviaLasPendientesYLasMarcaEnviadas()
         {
             standIns.Firmar(firmador, StandIns.Venta(4001));
-            standIns.Firmar(standIns.Firmador(SinFacturante), StandIns.Venta(4002));
+            var pendiente = standIns.Firmar(standIns.Firmador(SinFacturante), StandIns.Venta(4002));
             var mensajes = new List<string>();
 
             firmador.EnvioFacturasPendientes(mensajes.Add);
@@ -157,6 +157,9 @@ namespace FacturacionElectronica_Facturante.Tests
             Assert.Contains(mensajes, x => x.EndsWith("ID: 4002 ya existe el se marca como enviado."));
             Assert.Equal(0, firmador.GetCantidadFacturasPendientes());
             Assert.Equal((int)EstadoCFE.Creado, standIns.Sql("SELECT Estado FROM CFE_DATA WHERE ID_DOCUMENTO=4002"));
+
+            //refirmarla no devuelve el número ya enviado
+            Assert.NotEqual(pendiente.Numero, standIns.Firmar(standIns.Firmador(SinFacturante), StandIns.Venta(4002)).Numero);
         }
 
         [Fact]
@@ -171,8 +174,14 @@ namespace FacturacionElectronica_Facturante.Tests
             Assert.Equal(long.Parse(primera.Numero), standIns.Sql(UltimoCAEA_FB));
             Assert.Equal(1, offline.GetCantidadFacturasPendientes());
 
+            //con otra emitida después, su número no se devuelve
+            var otra = standIns.Firmar(offline, StandIns.Venta(6003));
+            var tercera = standIns.Firmar(offline, StandIns.Venta(6002));
+            Assert.Equal(long.Parse(otra.Numero) + 1, long.Parse(tercera.Numero));
+            Assert.Equal(long.Parse(tercera.Numero), standIns.Sql(UltimoCAEA_FB));
+
             offline.DeleteFactura(6002, true);
-            Assert.Equal(0, offline.GetCantidadFacturasPendientes());
+            Assert.Equal(1, offline.GetCantidadFacturasPendientes());
         }
 
         [Theory]

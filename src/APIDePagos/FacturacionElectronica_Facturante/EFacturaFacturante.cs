@@ -149,9 +149,10 @@ namespace FacturacionElectronica_Facturante
 
         private void CheckAndDeleteFacturaPendiente(FacturaSelectionData factura)
         {
-            //chequear de borrar la factura si existe en nuestra tabla y devolver el número
-            if (DeleteFacturaPendienteEnvio(factura.ID))
-                DecrementNumberCAEA(GetDocumentType(factura), GetDocumentGeneralType(factura), int.Parse(POS_CAEA));
+            //chequear de borrar la factura si existe en nuestra tabla y devolver el número, si no se envió y es el último tomado
+            int? numeroCAEA = GetNumeroCAEAPendiente(factura.ID);
+            if (DeleteFacturaPendienteEnvio(factura.ID) && numeroCAEA.HasValue)
+                DecrementNumberCAEA(GetDocumentType(factura), GetDocumentGeneralType(factura), int.Parse(POS_CAEA), numeroCAEA.Value);
 
            
         }
@@ -1135,6 +1136,21 @@ namespace FacturacionElectronica_Facturante
                 }
             }
         }
+        private int? GetNumeroCAEAPendiente(long idFactura)
+        {
+            using (SqlConnection sqlCon = new SqlConnection(ConnectionString))
+            {
+                sqlCon.Open();
+                SqlCommand sqlCmd2 = sqlCon.CreateCommand();
+                sqlCmd2.CommandText = "SELECT XML_GENERADO FROM ENVIO_PENDIENE_FACTURANTE WHERE  ID_DOCUMENTO=@idDocument AND Estado=@Estado";
+                sqlCmd2.Parameters.AddWithValue("@idDocument", idFactura);
+                sqlCmd2.Parameters.AddWithValue("@Estado", (int)EstadoCFE.NoEnviado);
+
+                string json = sqlCmd2.ExecuteScalar() as string;
+                return json == null ? (int?)null : JsonConvert.DeserializeObject<List<RequestFirma>>(json).First().header.detail.authorizedNumber;
+            }
+        }
+
         private List<ENVIO_PENDIENE_FACTURANTE> GetDocumentosPendientesASincronizar(bool includeOtherSucursales)
         {
             using (SqlConnection sqlCon = new SqlConnection(ConnectionString))
@@ -1246,15 +1262,16 @@ namespace FacturacionElectronica_Facturante
         }
 
 
-        private void DecrementNumberCAEA(int documentType,int generalDocumentType, int posNumero)
+        private void DecrementNumberCAEA(int documentType,int generalDocumentType, int posNumero, int lastNumber)
         {
             using (SqlConnection sqlCon = new SqlConnection(ConnectionString))
             {
-                string query = "UPDATE Facturante_Contingency_Data SET LastNumber= LastNumber -1, Fecha_Modificacion=GETDATE()  WHERE  POSId = @POSId AND DocumentType = @DocumentType AND GeneralType = @GeneralType";
+                string query = "UPDATE Facturante_Contingency_Data SET LastNumber= LastNumber -1, Fecha_Modificacion=GETDATE()  WHERE  POSId = @POSId AND DocumentType = @DocumentType AND GeneralType = @GeneralType AND LastNumber = @LastNumber";
 
                 using (SqlCommand sqlCmd = new SqlCommand(query, sqlCon))
                 {
                     sqlCmd.Parameters.AddWithValue("@POSId", posNumero);
+                    sqlCmd.Parameters.AddWithValue("@LastNumber", lastNumber);
                     sqlCmd.Parameters.AddWithValue("@DocumentType", documentType);
                     sqlCmd.Parameters.AddWithValue("@GeneralType", generalDocumentType);
 
@@ -1609,7 +1626,7 @@ namespace FacturacionElectronica_Facturante
             {
                 get
                 {
-                    return fullNumber.Split(' ')[1].Split('-')[1];
+                    return fullNumber.Split('-')[1];
                 }
             }
 
