@@ -406,7 +406,7 @@ namespace FacturacionElectronica_Facturante
                 docsASincro = docsASincro.Take(5).ToList();
             }
 
-            int timeOut = includeOtherSucursales ? 60000 : 5000; ;
+            int timeOut = includeOtherSucursales ? 60000 : 5000;
 
             foreach(var documento in docsASincro)
             {
@@ -1109,7 +1109,7 @@ namespace FacturacionElectronica_Facturante
                     sqlCmd.Parameters.AddWithValue("@estado", (int)EstadoCFE.NoEnviado);
                     sqlCmd.Parameters.AddWithValue("@mensaje", mensajeError);
                     sqlCon.Open();
-                    int r = sqlCmd.ExecuteNonQuery();
+                    sqlCmd.ExecuteNonQuery();
                 }
             }
         }
@@ -1228,7 +1228,7 @@ namespace FacturacionElectronica_Facturante
 
 
                         sqlCon.Open();
-                        int r = sqlCmd.ExecuteNonQuery();
+                        sqlCmd.ExecuteNonQuery();
                         sqlCon.Close();
                         
                     }
@@ -1254,7 +1254,7 @@ namespace FacturacionElectronica_Facturante
                     sqlCmd.Parameters.AddWithValue("@GeneralType", lastNumberCAEA.generalDocumentType);
 
                     sqlCon.Open();
-                    int r = sqlCmd.ExecuteNonQuery();
+                    sqlCmd.ExecuteNonQuery();
 
                     
                 }
@@ -1276,7 +1276,7 @@ namespace FacturacionElectronica_Facturante
                     sqlCmd.Parameters.AddWithValue("@GeneralType", generalDocumentType);
 
                     sqlCon.Open();
-                    int r = sqlCmd.ExecuteNonQuery();
+                    sqlCmd.ExecuteNonQuery();
 
 
                 }
@@ -1929,7 +1929,7 @@ namespace FacturacionElectronica_Facturante
                 sqlCmd2.Parameters.AddWithValue("@ID_DOCUMENTO", idDocumento);
                 sqlCmd2.Parameters.AddWithValue("@Estado", (int)EstadoCFE.Creado);
 
-                var a = sqlCmd2.ExecuteNonQuery();
+                sqlCmd2.ExecuteNonQuery();
             }
 
             using (SqlConnection sqlCon = new SqlConnection(ConnectionString))
@@ -1939,7 +1939,7 @@ namespace FacturacionElectronica_Facturante
                 sqlCmd2.CommandText = "UPDATE  CFE_DATA SET Estado=@Estado where ID_DOCUMENTO=@ID_DOCUMENTO";
                 sqlCmd2.Parameters.AddWithValue("@ID_DOCUMENTO", idDocumento);
                 sqlCmd2.Parameters.AddWithValue("@Estado", (int)EstadoCFE.Creado);
-                var a = sqlCmd2.ExecuteNonQuery();
+                sqlCmd2.ExecuteNonQuery();
             }
         }
 
