@@ -604,7 +604,7 @@ namespace FacturacionElectronica_Facturante
                 int POSOriginal = 0;
                 if (factura.FacturaAnulacion != null && int.TryParse(factura.FacturaAnulacion.SerieInterna, out POSOriginal))
                 {
-                    var qq = new FiscalAssociation()
+                    var fiscalAssociation = new FiscalAssociation()
                     {
                         PosPrefix = POSOriginal,
                         GeneralDocumentType = (int)GeneralDocumentType.BasicalDocument,
@@ -614,23 +614,23 @@ namespace FacturacionElectronica_Facturante
 
                     lstFiscalAssociations = new List<FiscalAssociation>
                     {
-                        qq
+                        fiscalAssociation
                     };
                 }
                 else
                 {
 
-                    OtherAssociation qq = new OtherAssociation();
-                    qq.TypeId = 11;
-                    qq.Name = "Devolución";
-                    qq.Reason = "Devolución";
-                    qq.Attributes = new List<Attribute>();
-                    qq.Attributes.Add(new Attribute() { attribute = "BeginDate", value = factura.FacturaAnulacion==null? DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") : factura.FacturaAnulacion.FechaDocumento.ToString("yyyy-MM-dd") });
-                    qq.Attributes.Add(new Attribute() { attribute = "EndDate", value = factura.FacturaAnulacion==null? DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"): factura.FacturaAnulacion.FechaDocumento.ToString("yyyy-MM-dd")});
+                    OtherAssociation otherAssociation = new OtherAssociation();
+                    otherAssociation.TypeId = 11;
+                    otherAssociation.Name = "Devolución";
+                    otherAssociation.Reason = "Devolución";
+                    otherAssociation.Attributes = new List<Attribute>();
+                    otherAssociation.Attributes.Add(new Attribute() { attribute = "BeginDate", value = factura.FacturaAnulacion==null? DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") : factura.FacturaAnulacion.FechaDocumento.ToString("yyyy-MM-dd") });
+                    otherAssociation.Attributes.Add(new Attribute() { attribute = "EndDate", value = factura.FacturaAnulacion==null? DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"): factura.FacturaAnulacion.FechaDocumento.ToString("yyyy-MM-dd")});
 
                     lstOtherAssociations = new List<OtherAssociation>
                     {
-                        qq
+                        otherAssociation
                     };                 
                 }
 
