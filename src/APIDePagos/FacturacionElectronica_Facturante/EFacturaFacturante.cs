@@ -210,21 +210,21 @@ namespace FacturacionElectronica_Facturante
                 else if (mode.Contains("CAE"))
                     mode = "CAE";
 
-                if (mode.Equals("CAE") && documentType == 1 && documentGeneralType == 1)
+                if (mode.Equals("CAE") && documentType == (int)IPoint.Commons.Utils.DocumentType.StandardDocument && documentGeneralType == (int)GeneralDocumentType.BasicalDocument)
                     tipoCFE = (int)TipoCFE.eFactura;
-                else if (mode.Equals("CAE") && documentType == 1 && documentGeneralType == 2)
+                else if (mode.Equals("CAE") && documentType == (int)IPoint.Commons.Utils.DocumentType.StandardDocument && documentGeneralType == (int)GeneralDocumentType.DevolutionDocument)
                     tipoCFE = (int)TipoCFE.eNotaCredito;
-                else if (mode.Equals("CAE") && documentType == 3 && documentGeneralType == 1)
+                else if (mode.Equals("CAE") && documentType == (int)IPoint.Commons.Utils.DocumentType.BallotDocument && documentGeneralType == (int)GeneralDocumentType.BasicalDocument)
                     tipoCFE = (int)TipoCFE.BoletaVenta;
-                else if (mode.Equals("CAE") && documentType == 3 && documentGeneralType == 2)
+                else if (mode.Equals("CAE") && documentType == (int)IPoint.Commons.Utils.DocumentType.BallotDocument && documentGeneralType == (int)GeneralDocumentType.DevolutionDocument)
                     tipoCFE = (int)TipoCFE.NCreditoBoleta;
-                else if (mode.Equals("CAEA") && documentType == 1 && documentGeneralType == 1)
+                else if (mode.Equals("CAEA") && documentType == (int)IPoint.Commons.Utils.DocumentType.StandardDocument && documentGeneralType == (int)GeneralDocumentType.BasicalDocument)
                     tipoCFE = (int)TipoCFE.eFacturaContingencia;
-                else if (mode.Equals("CAEA") && documentType == 1 && documentGeneralType == 2)
+                else if (mode.Equals("CAEA") && documentType == (int)IPoint.Commons.Utils.DocumentType.StandardDocument && documentGeneralType == (int)GeneralDocumentType.DevolutionDocument)
                     tipoCFE = (int)TipoCFE.eNotaCreditoContingencia;
-                else if (mode.Equals("CAEA") && documentType == 3 && documentGeneralType == 1)
+                else if (mode.Equals("CAEA") && documentType == (int)IPoint.Commons.Utils.DocumentType.BallotDocument && documentGeneralType == (int)GeneralDocumentType.BasicalDocument)
                     tipoCFE = (int)TipoCFE.BoletaVentaContingencia;
-                else if (mode.Equals("CAEA") && documentType == 3 && documentGeneralType == 2)
+                else if (mode.Equals("CAEA") && documentType == (int)IPoint.Commons.Utils.DocumentType.BallotDocument && documentGeneralType == (int)GeneralDocumentType.DevolutionDocument)
                     tipoCFE = (int)TipoCFE.NCreditoBoletaContingencia;
 
 
@@ -599,7 +599,7 @@ namespace FacturacionElectronica_Facturante
             List<OtherAssociation> lstOtherAssociations = null;
             List<FiscalAssociation> lstFiscalAssociations = null;
 
-            if (GetDocumentGeneralType(factura) == 2 /*credito*/)
+            if (GetDocumentGeneralType(factura) == (int)GeneralDocumentType.DevolutionDocument)
             {
                 int POSOriginal = 0;
                 if (factura.FacturaAnulacion != null && int.TryParse(factura.FacturaAnulacion.SerieInterna, out POSOriginal))
@@ -658,7 +658,7 @@ namespace FacturacionElectronica_Facturante
                         TotalFinalVenta += Math.Round(lineaFac.TotalLinea, 2);
                         if (lineaFac.Descuento > 0)
                         {
-                            Modifications modLinea = new Modifications() { Reason = "", Amount = decimal.ToDouble(Math.Round(lineaFac.Descuento, 2)), AmountType = 2, Type = 1 };
+                            Modifications modLinea = new Modifications() { Reason = "", Amount = decimal.ToDouble(Math.Round(lineaFac.Descuento, 2)), AmountType = 2, Type = (int)ModificationsType.Discount };
                             moditem.Add(modLinea);
                         }
                     }
@@ -670,7 +670,7 @@ namespace FacturacionElectronica_Facturante
                         if (mulDescuentos > 0)
                         {
 
-                            Modifications modLinea = new Modifications() { Reason = "", Amount = decimal.ToDouble(mulDescuentos), AmountType = 2, Type = 1 };
+                            Modifications modLinea = new Modifications() { Reason = "", Amount = decimal.ToDouble(mulDescuentos), AmountType = 2, Type = (int)ModificationsType.Discount };
                             moditem.Add(modLinea);
 
                         }
@@ -703,7 +703,7 @@ namespace FacturacionElectronica_Facturante
 
                         if (lineaFac.Cantidad < 0)
                         {
-                            Modifications modLinea = new Modifications() { Amount = Math.Abs(decimal.ToDouble(importeITems)), AmountType = 1, Type = 1, Reason = lineaFac.CodigoSKU };
+                            Modifications modLinea = new Modifications() { Amount = Math.Abs(decimal.ToDouble(importeITems)), AmountType = (int)AmountType.Amount, Type = (int)ModificationsType.Discount, Reason = lineaFac.CodigoSKU };
                             mods.Add(modLinea);
                         }
                         else
@@ -737,7 +737,7 @@ namespace FacturacionElectronica_Facturante
 
                                 if (mulDescuentos > 0)
                                 {
-                                    Modifications modLinea = new Modifications() { Reason = "", Amount = decimal.ToDouble(mulDescuentos), AmountType = 2, Type = 1 };
+                                    Modifications modLinea = new Modifications() { Reason = "", Amount = decimal.ToDouble(mulDescuentos), AmountType = 2, Type = (int)ModificationsType.Discount };
                                     moditem.Add(modLinea);
                                 }
                             }
@@ -756,7 +756,7 @@ namespace FacturacionElectronica_Facturante
                         {
                             //Cuando un item es con cantidad negativa se informa como modificación y en las observaciones
                             observaciones += StringUtils.FormatString(" *** Cambio: {0} | Cantidad: {1} | Precio: ${2}", lineaFac.TextoLinea, Math.Abs(lineaFac.Cantidad), Math.Abs(lineaFac.TotalLinea)) + "<br>";
-                            Modifications modLinea = new Modifications() { Amount = Math.Abs(decimal.ToDouble(importeITems)), AmountType = 1, Type = 1, Reason = lineaFac.CodigoSKU };
+                            Modifications modLinea = new Modifications() { Amount = Math.Abs(decimal.ToDouble(importeITems)), AmountType = (int)AmountType.Amount, Type = (int)ModificationsType.Discount, Reason = lineaFac.CodigoSKU };
                             mods.Add(modLinea);
                         }
                     }
@@ -799,7 +799,7 @@ namespace FacturacionElectronica_Facturante
                         quantity = 1,
                         description = "Recargo",
                         price = new Price() { unitprice = decimal.ToDouble(Math.Abs(factura.Recargo)), priceType = (int)PriceType.UnitPriceIncludingVAT },
-                        code = new Code() { code = "7790001001054", codeType = 1 },
+                        code = new Code() { code = "7790001001054", codeType = (int)CodeType.CodeEAN128User },
                         vat = (int)Vat.Basic
                     };
                     lstItems.Add(itemFacIVA);
@@ -1088,7 +1088,7 @@ namespace FacturacionElectronica_Facturante
             var qr = StringUtils.FormatString("{0}?p={1}", urlAfip, Base64Encode(json));
 
             //Retornamos documento pendiente de envió
-            ResponseFirmaDocuments retorno = new ResponseFirmaDocuments { pendienteEnvio = 1, documents = new List<Document> { new Document {state = new State{id =3,state="AUTHORIZED" } , fiscalData = new FiscalData() { fullNumber = ConvertToFullNumber(dataCAEA.Prefix, dataCAEA.LastNumber + 1, documentTypeCAEA, generalDocumentType), fiscalAuthorizationMode = "CAEA", nationalAuthorizationCode= (DateTime.Today >= dataCAEA.validFromCurrent && DateTime.Today <= dataCAEA.validFromThruCurrent) ? dataCAEA.authorizationCodeCurrent : dataCAEA.authorizationCodeNext, nationalAuthorizationCodeExpires=(DateTime.Today >= dataCAEA.validFromCurrent && DateTime.Today <= dataCAEA.validFromThruCurrent ) ? dataCAEA.validFromThruCurrent.ToString("dd/MM/yyyy") : ( (dataCAEA.validFromThruNext==null? null : dataCAEA.validFromThruNext.Value.ToString("dd/MM/yyyy")))},
+            ResponseFirmaDocuments retorno = new ResponseFirmaDocuments { pendienteEnvio = 1, documents = new List<Document> { new Document {state = new State{id =(int)EstadoFacturante.Authorized,state="AUTHORIZED" } , fiscalData = new FiscalData() { fullNumber = ConvertToFullNumber(dataCAEA.Prefix, dataCAEA.LastNumber + 1, documentTypeCAEA, generalDocumentType), fiscalAuthorizationMode = "CAEA", nationalAuthorizationCode= (DateTime.Today >= dataCAEA.validFromCurrent && DateTime.Today <= dataCAEA.validFromThruCurrent) ? dataCAEA.authorizationCodeCurrent : dataCAEA.authorizationCodeNext, nationalAuthorizationCodeExpires=(DateTime.Today >= dataCAEA.validFromCurrent && DateTime.Today <= dataCAEA.validFromThruCurrent ) ? dataCAEA.validFromThruCurrent.ToString("dd/MM/yyyy") : ( (dataCAEA.validFromThruNext==null? null : dataCAEA.validFromThruNext.Value.ToString("dd/MM/yyyy")))},
             accessData = new AccessData() { qrUrl = null, pdfUrl=null,fiscalQrUrl=qr  } }   } };
             return retorno;
         }
@@ -1194,8 +1194,8 @@ namespace FacturacionElectronica_Facturante
 
         private void SaveLastNumberCAEA(ContingencyPos contingencyPos, long idSucursal, int posNumero)
         {
-            int[] doctTypes = { 1, 3 };
-            int[] generaldoctTypes = { 1,2 };
+            int[] doctTypes = { (int)IPoint.Commons.Utils.DocumentType.StandardDocument, (int)IPoint.Commons.Utils.DocumentType.BallotDocument };
+            int[] generaldoctTypes = { (int)GeneralDocumentType.BasicalDocument, (int)GeneralDocumentType.DevolutionDocument };
 
             var lstUpdateCAEA = contingencyPos.lastNumbers;
             lstUpdateCAEA = lstUpdateCAEA.Where(x => doctTypes.Contains(x.documentType) && generaldoctTypes.Contains(x.generalType)).ToList();
@@ -1808,13 +1808,13 @@ namespace FacturacionElectronica_Facturante
         {
             switch (documentType)
             {
-                case 1://RUT
+                case (int)DocumentType.RUT:
                     return "80";
-                case 3:
+                case (int)DocumentType.ID:
                     return "91"; 
-                case 4:
+                case (int)DocumentType.Passport:
                     return "94";
-                case 5:
+                case (int)DocumentType.DNI:
                     return "96";
                 case -1://NO Received
                     return "99";
@@ -1841,13 +1841,13 @@ namespace FacturacionElectronica_Facturante
 
         string ConvertDocumentTypeToTipoComprobanteAFIP(int documentType, int generalDocumentType)
         {
-            if (documentType == 1 && generalDocumentType == 1)
+            if (documentType == (int)IPoint.Commons.Utils.DocumentType.StandardDocument && generalDocumentType == (int)GeneralDocumentType.BasicalDocument)
                 return "1"; //FA
-            else if (documentType == 1 && generalDocumentType == 2)
+            else if (documentType == (int)IPoint.Commons.Utils.DocumentType.StandardDocument && generalDocumentType == (int)GeneralDocumentType.DevolutionDocument)
                 return "3";//NCA
-            else if (documentType == 3 && generalDocumentType == 1)
+            else if (documentType == (int)IPoint.Commons.Utils.DocumentType.BallotDocument && generalDocumentType == (int)GeneralDocumentType.BasicalDocument)
                 return "6";//FB
-            else if (documentType == 3 && generalDocumentType == 2)
+            else if (documentType == (int)IPoint.Commons.Utils.DocumentType.BallotDocument && generalDocumentType == (int)GeneralDocumentType.DevolutionDocument)
                 return "8";//NCB
             else
                 return null;
