@@ -10,8 +10,8 @@ int port = int.Parse(args[0]);
 string user = args[1], password = args[2];
 long cuit = long.Parse(args[3].Replace("-", ""));
 int caeaPos = int.Parse(args[4]);
-// type, general type, the fullNumber's prefix and series (as in "FA A 2-182": pos 2, number 182), AFIP's code
-(int Type, int General, string Letter, string Afip)[] kinds = [(1, 1, "FA A", "1"), (1, 2, "NC A", "3"), (3, 1, "FA B", "6"), (3, 2, "NC B", "8")];
+// type, general type, the fullNumber's prefix with its series (as in "FA A 2-182": pos 2, number 182), AFIP's code
+(int Type, int General, string Prefix, string Afip)[] kinds = [(1, 1, "FA A", "1"), (1, 2, "NC A", "3"), (3, 1, "FA B", "6"), (3, 2, "NC B", "8")];
 var tokens = new HashSet<string>();
 var authorised = new HashSet<string>();
 var lastNumbers = new Dictionary<(int, int, int), int>();
@@ -74,7 +74,7 @@ JsonNode SignDocument(JsonNode document)
     var receiver = header["receiver"];
     var kind = kinds.FirstOrDefault(k => k.Type == (int)header["documentType"] && k.General == (int)header["documentGeneralType"]);
     string code = (string)header["identification"][0]["Code"];
-    if (kind.Letter == null) throw new InvalidDataException("Tipo de comprobante no válido");
+    if (kind.Prefix == null) throw new InvalidDataException("Tipo de comprobante no válido");
     if (authorised.Contains(code)) throw new InvalidDataException($"Ya existe en Facturante un Comprobante emitido para la empresa con el código {code}");
     if (document["items"] is not JsonArray items || items.Count == 0) throw new InvalidDataException("El comprobante no tiene items");
     if (kind.Type == 1 && receiver == null) throw new InvalidDataException("La Factura A requiere un receptor");
@@ -115,7 +115,7 @@ JsonNode SignDocument(JsonNode document)
         ["state"] = new JsonObject { ["id"] = 3, ["state"] = "AUTHORIZED" },
         ["fiscalData"] = new JsonObject
         {
-            ["fiscalAuthorizationMode"] = caea == null ? "CAE" : "CAEA", ["fullNumber"] = $"{kind.Letter} {pos}-{number}",
+            ["fiscalAuthorizationMode"] = caea == null ? "CAE" : "CAEA", ["fullNumber"] = $"{kind.Prefix} {pos}-{number}",
             ["nationalAuthorizationCode"] = authorizationCode, ["nationalAuthorizationCodeExpires"] = expires, ["governmentMessage"] = ""
         },
         ["accessData"] = new JsonObject { ["fiscalQrUrl"] = "https://www.afip.gob.ar/fe/qr/?p=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(qr.ToJsonString())) },
